@@ -113,7 +113,7 @@ public partial class App : Application
             return;
         }
 
-        Startup.Refresh();
+        Services.Startup.Refresh();
         core = new Core();
         window = new MainWindow(core);
         MainWindow = window;

@@ -8,6 +8,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Weltero.Services;
+using Path = System.Windows.Shapes.Path;
 
 namespace Weltero;
 

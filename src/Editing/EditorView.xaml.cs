@@ -551,13 +551,13 @@ public partial class EditorView : UserControl
         Timeline.Select(item);
     }
 
-    private static async Task<int> AudioStreamsAsync(string file)
+    internal static async Task<int> AudioStreamsAsync(string file)
     {
         try
         {
             string[] args = ["-v", "error", "-select_streams", "a",
                 "-show_entries", "stream=index", "-of", "csv=p=0", file];
-            var (ok, output) = await Ffmpeg.RunAsync(args, CancellationToken.None, true, TimeSpan.FromSeconds(15));
+            var (_, output, _) = await Ffmpeg.RunAsync(args, CancellationToken.None, true, TimeSpan.FromSeconds(15));
             // ffprobe-style output gives one line per audio stream. Any failure counts as 0
             // streams.
             return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;

@@ -10,7 +10,7 @@ namespace Weltero.Services;
 /// le message, tronqué et anonymisé.</summary>
 public static class BugReport
 {
-    private const string Endpoint = "https://bugreports.example/api/bug";
+    private static string Endpoint => Environment.GetEnvironmentVariable("WELTERO_BUGREPORT_URL") ?? "https://bugreports.example/api/bug";
     private const int LogLines = 120;
     private const int LogMaxChars = 15000;
     public const int MinMessageLength = 10;
@@ -67,7 +67,7 @@ public static class BugReport
     }
 
     /// <summary>Envoie le rapport. Retourne null si c'est réussi, sinon un message prêt à afficher.</summary>
-    public static async Task<string?> SendAsync(string message, string? contact, string? log,
+    public static async Task<string?> SendAsync(string message, string? contact = null, string? log = null,
         bool idea = false, System.Threading.CancellationToken cancel = default)
     {
         message = message.Trim();
