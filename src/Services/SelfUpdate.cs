@@ -45,7 +45,8 @@ public static class SelfUpdate
     /// <summary>Vérifie maintenant, puis toutes les six heures, en arrière-plan.</summary>
     public static void Start()
     {
-        timer ??= new Timer(_ => _ = CheckInBackgroundAsync(), null, TimeSpan.Zero, TimeSpan.FromHours(6));
+        timer ??= new Timer(_ => _ = CheckInBackgroundAsync());
+        timer.Change(TimeSpan.Zero, TimeSpan.FromHours(6));
     }
 
     private static async Task CheckInBackgroundAsync()

@@ -28,6 +28,9 @@ public sealed class Settings
 
     public static readonly string[] Qualities = ["Économe", "Haute", "Maximale"];
 
+    /// <summary>Les places d'Overlay.Corners : Overlay est une classe WPF, que les réglages ne chargent pas.</summary>
+    private static readonly string[] Corners = ["Haut droite", "Haut gauche", "Haut centre", "Bas droite", "Bas gauche"];
+
     /// <summary>
     /// Pendant un essai (WELTERO_DATA posé), les clips restent dans le dossier jetable.
     /// </summary>
@@ -62,7 +65,7 @@ public sealed class Settings
         if (s.OverlayX is < 0 or > 1 || double.IsNaN(s.OverlayX)) s.OverlayX = -1;
         if (s.OverlayY is < 0 or > 1 || double.IsNaN(s.OverlayY)) s.OverlayY = -1;
         // « Libre » sans place enregistrée n'a nulle part où se mettre.
-        if (!Overlay.Corners.Contains(s.OverlayCorner) && s.OverlayCorner != "Libre"
+        if (!Corners.Contains(s.OverlayCorner) && s.OverlayCorner != "Libre"
             || s.OverlayCorner == "Libre" && (s.OverlayX < 0 || s.OverlayY < 0))
             s.OverlayCorner = "Haut droite";
         return s;
