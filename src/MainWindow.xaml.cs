@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     private EditorView? editor;
     private TaskCompletionSource<int>? asking;
-    private bool loadingSettings;
+    private bool loadingSettings, showingPage;
     private string? capturingHotkey;
 
     /// <summary>Vrai quand Weltero quitte : la fenêtre se ferme alors pour de bon.</summary>
@@ -74,14 +74,16 @@ public partial class MainWindow : Window
         SupportPage.Visibility = key == "support" ? Visibility.Visible : Visibility.Collapsed;
         BugPage.Visibility = key == "bug" ? Visibility.Visible : Visibility.Collapsed;
         var nav = key switch { "montages" => NavMontages, "settings" => NavSettings, "support" => NavSupport, "bug" => NavBug, _ => NavClips };
+        showingPage = true;
         nav.IsChecked = true;
+        showingPage = false;
         if (key == "montages") LoadProjects();
         if (key == "settings") LoadSettings();
     }
 
     private void Nav_Checked(object sender, RoutedEventArgs e)
     {
-        if (IsInitialized && sender is RadioButton { Tag: string key }) ShowPage(key);
+        if (IsInitialized && !showingPage && sender is RadioButton { Tag: string key }) ShowPage(key);
     }
 
     private void UpdateState()
@@ -201,12 +203,12 @@ public partial class MainWindow : Window
             AudioStreams = await EditorView.AudioStreamsAsync(clip.File),
         });
         if (playerClip != clip) return;
-        playerProject = project;
         PlayerTitle.Text = clip.Title;
         PlayerPosition.Maximum = TrimStart.Maximum = TrimEnd.Maximum = clip.Duration;
         TrimStart.Value = 0;
         TrimEnd.Value = clip.Duration;
         ReplaceOriginal.IsChecked = false;
+        playerProject = project;
         SetPosition(0);
         PlayerLayer.Visibility = Visibility.Visible;
         Play(0);
