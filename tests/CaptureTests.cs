@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using Weltero.Services;
 using Xunit;
 
@@ -19,8 +20,6 @@ public sealed class CaptureTests : DataFolder
             await Task.Delay(4000);
 
             var replay = await engine.SaveReplayAsync(Path.Combine(Data, "Clips", "rejouer.mp4"), 2);
-            // Without re-encoding a clip begins on a key frame: the one at or before the asked start,
-            // up to one second (one key-frame interval) earlier.
             await AssertH264(replay, 2);
 
             engine.StartRecording();
@@ -33,11 +32,20 @@ public sealed class CaptureTests : DataFolder
         Assert.DoesNotContain(Process.GetProcessesByName("ffmpeg"), p => { try { return p.StartTime >= started; } catch { return false; } });
     }
 
+    /// <summary>
+    /// Without re-encoding, a clip begins on the key frame at or before the asked start: the asked
+    /// length ends inside the clip's first key-frame interval (one second, longer when the machine
+    /// is busy).
+    /// </summary>
     private static async Task AssertH264(string file, double seconds)
     {
         var (_, streams, _) = await Ffmpeg.RunAsync(["-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", file], probe: true);
         Assert.Equal("h264", streams.Trim());
         double duration = await Ffmpeg.DurationAsync(file);
-        Assert.InRange(duration, seconds - 0.2, seconds + 1.2);
+        var (_, packets, _) = await Ffmpeg.RunAsync(["-v", "error", "-select_streams", "v:0", "-show_entries", "packet=pts_time,flags",
+            "-of", "csv=p=0", file], probe: true);
+        var keys = packets.Split('\n').Where(l => l.Contains(",K")).Select(l => double.Parse(l.Split(',')[0], CultureInfo.InvariantCulture)).ToList();
+        double firstInterval = keys.Count > 1 ? keys[1] - keys[0] : duration;
+        Assert.InRange(seconds, duration - firstInterval - 0.25, duration + 0.25);
     }
 }
