@@ -226,7 +226,7 @@ public partial class MainWindow : Window
             r.Frame += (data, at) => Dispatcher.BeginInvoke(() =>
             {
                 if (playerRenderer != r) return;
-                playerFrame.WritePixels(new Int32Rect(0, 0, 960, 540), data, 960 * 4, 0);
+                ShowFrame(data);
                 SetPosition(at);
             });
             r.Ended += () => Dispatcher.BeginInvoke(() =>
@@ -271,11 +271,13 @@ public partial class MainWindow : Window
         {
             var px = await PreviewRenderer.RenderFrameAsync(playerProject, at, 960, 540, cts.Token);
             if (px != null && playerRenderer is null && stillCts == cts)
-                playerFrame.WritePixels(new Int32Rect(0, 0, 960, 540), px, 960 * 4, 0);
+                ShowFrame(px);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { Paths.Log("Image du clip : " + ex.Message); }
     }
+
+    private void ShowFrame(byte[] bgra) => playerFrame.WritePixels(new Int32Rect(0, 0, 960, 540), bgra, 960 * 4, 0);
 
     private void SetPosition(double at)
     {
@@ -479,8 +481,7 @@ public partial class MainWindow : Window
         else if (sender == MicrophoneBox) s.Microphone = MicrophoneBox.IsChecked == true;
         else if (sender == ShowOverlayBox) s.ShowOverlay = ShowOverlayBox.IsChecked == true;
         else if (sender == CornerBox && Picked(CornerBox) is string corner) s.OverlayCorner = corner;
-        try { s.Save(); }
-        catch (Exception ex) { Paths.Log("Enregistrement des réglages : " + ex.Message); }
+        SaveSettings();
 
         if (sender == ShowOverlayBox || sender == CornerBox)
         {
@@ -494,6 +495,12 @@ public partial class MainWindow : Window
             core.Refresh();
         }
         else core.Refresh();
+    }
+
+    private void SaveSettings()
+    {
+        try { core.Settings.Save(); }
+        catch (Exception ex) { Paths.Log("Enregistrement des réglages : " + ex.Message); }
     }
 
     private void Hotkey_Click(object sender, RoutedEventArgs e)
@@ -518,8 +525,7 @@ public partial class MainWindow : Window
         if (capturingHotkey == "replay") core.Settings.HotkeyReplay = text;
         else core.Settings.HotkeyRecord = text;
         capturingHotkey = null;
-        try { core.Settings.Save(); }
-        catch (Exception ex) { Paths.Log("Enregistrement des réglages : " + ex.Message); }
+        SaveSettings();
         core.RegisterHotkeys();
         LoadSettings();
         core.Refresh();
@@ -550,8 +556,7 @@ public partial class MainWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
         core.Settings.ClipsFolder = dlg.FolderName;
-        try { core.Settings.Save(); }
-        catch (Exception ex) { Paths.Log("Enregistrement des réglages : " + ex.Message); }
+        SaveSettings();
         LoadSettings();
     }
 
