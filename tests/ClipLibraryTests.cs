@@ -93,10 +93,13 @@ public sealed class ClipLibraryTests : DataFolder
         Assert.InRange(await Ffmpeg.DurationAsync(original), 9.9, 10.1);
 
         var replaced = await library.TrimAsync(clip, 1, 4, replace: true);
-        Assert.Same(clip, replaced);
-        Assert.NotEqual(original, clip.File);
+        Assert.NotSame(clip, replaced);
+        Assert.Equal(original, clip.File);
         Assert.False(File.Exists(original));
-        Assert.InRange(clip.Duration, 2.9, 3.1);
+        var kept = Assert.Single(library.All, c => c.Title == "Triple élimination");
+        Assert.Same(replaced, kept);
+        Assert.NotEqual(original, kept.File);
+        Assert.InRange(kept.Duration, 2.9, 3.1);
         Assert.Equal(2, ClipLibrary.Load(Folder).All.Count);
         Assert.Empty(Directory.GetFiles(Folder, "*.partiel.mp4", SearchOption.AllDirectories));
     }

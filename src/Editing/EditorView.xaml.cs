@@ -72,7 +72,7 @@ public partial class EditorView : UserControl
         Timeline.SetProject(project);
         Timeline.SelectionChanged += _ => BuildInspector();
         Timeline.Seek += (t, scrubbing) => { StopPlayback(); UpdateTime(); RequestFrame(); };
-        Timeline.BeforeChange += () => history.Push(project);
+        Timeline.BeforeChange += () => history.Push(this.project);
         Timeline.Changed += AfterChange;
         Timeline.DropRequested += OnDrop;
 
@@ -1347,6 +1347,7 @@ public partial class EditorView : UserControl
         SetExportInputs(false);
         ExportGo.Visibility = Visibility.Collapsed;
         ExportProgressPanel.Visibility = Visibility.Visible;
+        ExportProgressPanel.UpdateLayout();
         ExportProgressText.Text = "Préparation…";
         ExportProgressFill.Width = 0;
 

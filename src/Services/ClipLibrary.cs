@@ -161,7 +161,9 @@ public sealed class ClipLibrary
     /// <summary>
     /// « Garder ce passage » : coupe précise (vidéo ré-encodée, son AAC, toutes les pistes gardées)
     /// dans « nom (coupé).mp4 » à côté de l'original. Sans replace, un nouveau clip est ajouté ; avec
-    /// replace, le même clip prend le nouveau fichier et l'ancien est supprimé.
+    /// replace, un nouveau clip (même titre, jeu, genre, date et favori ; nouveau fichier et durée) prend
+    /// sa place dans la bibliothèque, le clip donné reste tel quel, l'ancien fichier et sa vignette sont
+    /// supprimés. Rend le nouveau clip.
     /// </summary>
     public async Task<Clip> TrimAsync(Clip clip, double from, double to, bool replace)
     {
@@ -200,12 +202,20 @@ public sealed class ClipLibrary
             return copy;
         }
 
-        var old = clip.File;
+        var replaced = new Clip
+        {
+            File = output, Title = clip.Title, Game = clip.Game, Kind = clip.Kind,
+            Created = clip.Created, Duration = duration, Favorite = clip.Favorite,
+        };
+        lock (gate)
+        {
+            int at = clips.IndexOf(clip);
+            if (at >= 0) clips[at] = replaced; else clips.Add(replaced);
+        }
         try { File.Delete(ThumbPath(clip)); } catch { }
-        clip.File = output;
-        clip.Duration = duration;
-        Update(clip);
-        try { File.Delete(old); } catch (Exception ex) { Paths.Log("Ancienne version du clip : " + ex.Message); }
-        return clip;
+        try { File.Delete(clip.File); } catch (Exception ex) { Paths.Log("Ancienne version du clip : " + ex.Message); }
+        Save();
+        Changed?.Invoke();
+        return replaced;
     }
 }
