@@ -26,6 +26,15 @@ public sealed class CaptureTests : DataFolder
             await Task.Delay(3000);
             var recording = await engine.StopRecordingAsync(Path.Combine(Data, "Clips", "enregistrement.mp4"));
             await AssertH264(recording, 3);
+
+            // After a stop and a fresh start, the next recording is spilled to a file that still
+            // exists, not to the previous run's.
+            engine.Stop();
+            Assert.True(await engine.StartAsync(), engine.Problem);
+            await Task.Delay(2000);
+            engine.StartRecording();
+            await Task.Delay(3000);
+            await AssertH264(await engine.StopRecordingAsync(Path.Combine(Data, "Clips", "apres-relance.mp4")), 3);
         }
         finally { engine.Stop(); }
 

@@ -52,7 +52,10 @@ namespace Weltero.Editing
         public static PreviewRenderer Play(Project project, double from, int width, int height, int fps = 30)
         {
             var p = new PreviewRenderer(project, from, width, height, fps);
-            p.Start();
+            // A start that fails part way (no sound output, say) releases the encoder, the pipe
+            // and the filter file before the error goes on to the caller.
+            try { p.Start(); }
+            catch { p.Dispose(); throw; }
             return p;
         }
 

@@ -124,9 +124,12 @@ public sealed class CaptureEngine : IDisposable
         {
             if (!resume)
             {
-                // On a fresh start, earlier chunks and their files are dropped. On a resume they
-                // stay available for saving.
-                foreach (var c in chunks) Drop(c);
+                // On a fresh start, earlier chunks and their files are dropped, and the spill file is
+                // closed so that new chunks go to one of the new session. Chunks pinned by a save
+                // leave the list, and the save drops them when it is done. On a resume they stay
+                // available for saving.
+                CloseSpill();
+                foreach (var c in chunks) if (c.Pins == 0) Drop(c);
                 chunks.Clear();
             }
             sess = ++sessionNo;
@@ -883,7 +886,7 @@ public sealed class CaptureEngine : IDisposable
         {
             lock (gate)
             {
-                foreach (var c in parts) c.Pins--;
+                foreach (var c in parts) if (--c.Pins == 0 && !chunks.Contains(c)) Drop(c);
                 protectFrom.Remove(from);
             }
             foreach (var f in list) try { File.Delete(f); } catch { }
@@ -980,10 +983,13 @@ public sealed class CaptureEngine : IDisposable
         }
     }
 
-    private static void CleanOldSessions()
+    private void CleanOldSessions()
     {
+        // The folders that hold files of chunks pinned by a save in progress stay.
+        HashSet<string?> kept;
+        lock (gate) kept = [.. chunks.Where(c => c.Pins > 0 && c.Disk is not null).Select(c => Path.GetDirectoryName(c.Disk!.Path))];
         foreach (var d in Directory.EnumerateDirectories(Paths.Buffer, "session-*"))
-            try { Directory.Delete(d, true); } catch { }
+            if (!kept.Contains(d)) try { Directory.Delete(d, true); } catch { }
     }
 
     public void Dispose()

@@ -15,6 +15,8 @@ public static class Screenshot
     {
         string data = Path.Combine(Path.GetTempPath(), "weltero-shot-" + Guid.NewGuid().ToString("N")[..8]);
         Environment.SetEnvironmentVariable("WELTERO_DATA", data);
+        Core? core = null;
+        MainWindow? w = null;
         try
         {
             string folder = System.IO.Path.Combine(data, "Clips");
@@ -47,10 +49,10 @@ public static class Screenshot
                 }
             }
 
-            var core = new Core();
+            core = new Core();
             // At -32000, -32000 and without activation, the window stays off screen and does not
             // steal focus while it is rendered.
-            var w = new MainWindow(core)
+            w = new MainWindow(core)
             {
                 Left = -32000, Top = -32000, Width = 1360, Height = 860,
                 ShowActivated = false, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.Manual,
@@ -90,6 +92,9 @@ public static class Screenshot
         }
         catch (Exception ex)
         {
+            // The window and Core are released as after a capture, before the report is written.
+            if (w is not null) { w.Quitting = true; w.Close(); }
+            core?.Dispose();
             File.WriteAllText(output + ".erreur.txt", ex.ToString());
             return 1;
         }
