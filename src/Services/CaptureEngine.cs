@@ -47,7 +47,7 @@ public sealed class CaptureEngine : IDisposable
     }
 
     private const int Packet = 188;
-    private const int BlockSize = 188 * 348; // ~64 Ko
+    private const int BlockSize = Packet * 348; // ~64 Ko
     private static readonly ConcurrentBag<byte[]> pool = [];
 
     /// <summary>
@@ -560,8 +560,7 @@ public sealed class CaptureEngine : IDisposable
     {
         // Every chunk in a run comes from one session, so the first chunk's PAT/PMT apply to the
         // whole run.
-        var header = (ReadOnlyMemory<byte>)run[0].Headers;
-        await dest.WriteAsync(header, ct);
+        await dest.WriteAsync(run[0].Headers, ct);
         FileStream? src = null;
         SpillFile? srcOf = null;
         var buf = new byte[1 << 20];
@@ -639,7 +638,7 @@ public sealed class CaptureEngine : IDisposable
                     if (disposed) return;
                     // resume keeps the buffered chunks. The new process gets a new session number,
                     // and saving treats it as a separate run.
-                    if (!await StartAsync(resume: true)) Restart2();
+                    if (!await StartAsync(resume: true)) RetryRestart();
                 });
             }
             else
@@ -650,7 +649,7 @@ public sealed class CaptureEngine : IDisposable
         });
     }
 
-    private void Restart2()
+    private void RetryRestart()
     {
         // Plafonné comme Restart : sans cela un échec permanent (écran débranché,
         // sortie protégée) relancerait FFmpeg toutes les 3 s.
@@ -658,7 +657,7 @@ public sealed class CaptureEngine : IDisposable
         if (++restarts <= 3)
             _ = Task.Delay(3000).ContinueWith(async _ =>
             {
-                if (!disposed && !Running && !await StartAsync(resume: true)) Restart2();
+                if (!disposed && !Running && !await StartAsync(resume: true)) RetryRestart();
             });
         else
             Fail("La capture n'arrive pas à redémarrer. Redémarrez Weltero ; si cela continue, signalez le bug.");
@@ -825,9 +824,9 @@ public sealed class CaptureEngine : IDisposable
                         // Durée en secondes, au format invariant.
                         cmd.AddRange(["-t", duration.TotalSeconds.ToString("0.000", CultureInfo.InvariantCulture)]);
                     cmd.AddRange(["-movflags", "+faststart", partial]);
-                    var (code0, err0) = await RunWithInputAsync(cmd, parts, ct);
-                    if (code0 != 0 || !File.Exists(partial))
-                        throw new InvalidOperationException("assemblage impossible : " + Ffmpeg.Last(err0));
+                    var (code, err) = await RunWithInputAsync(cmd, parts, ct);
+                    if (code != 0 || !File.Exists(partial))
+                        throw new InvalidOperationException("assemblage impossible : " + Ffmpeg.Last(err));
                 }
                 else
                 {
@@ -929,8 +928,7 @@ public sealed class CaptureEngine : IDisposable
             throw;
         }
         await output;
-        int code = p.ExitCode;
-        return (code, await err);
+        return (p.ExitCode, await err);
     }
 
     // ----------------------------------------------------------------- arrêt ---
