@@ -27,14 +27,14 @@ public sealed class GraphBuilder
     private readonly StringBuilder fc = new();
     private int inputCount, labelCount;
 
-    public GraphBuilder(Project project, int width, int height, int fps, double from = 0, bool interactive = true)
+    public GraphBuilder(Project project, int width, int height, int fps, double from = 0, bool withAudio = true)
     {
         this.project = project;
         this.width = width;
         this.height = height;
         this.fps = fps;
         this.from = Math.Max(0, from);
-        this.withAudio = interactive;
+        this.withAudio = withAudio;
     }
 
     /// <summary>

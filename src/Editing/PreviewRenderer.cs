@@ -61,7 +61,7 @@ namespace Weltero.Editing
 
         private void Start()
         {
-            var built = new GraphBuilder(project, width, height, fps, from, interactive: true).Build();
+            var built = new GraphBuilder(project, width, height, fps, from, withAudio: true).Build();
             filterFile = built.FilterFile;
             duration = built.Duration;
 
@@ -179,10 +179,10 @@ namespace Weltero.Editing
                 try
                 {
                     // GetPosition donne les octets déjà joués par la carte.
-                    var samples = output.GetPosition();
+                    var bytes = output.GetPosition();
                     // Bytes per second at 48 kHz stereo 16-bit is 192000: 96000 bytes played means
                     // 0.5 s after the start.
-                    return from + samples / (48000.0 * 2 * 2);
+                    return from + bytes / (48000.0 * 2 * 2);
                 }
                 catch
                 {
@@ -243,7 +243,7 @@ namespace Weltero.Editing
             // Kept 20 ms short of the end so at least one frame exists to render; an empty project
             // returns null above.
             at = Math.Clamp(at, 0, Math.Max(0, project.Duration - 0.02));
-            var built = new GraphBuilder(project, width, height, 30, at, interactive: false).Build();
+            var built = new GraphBuilder(project, width, height, 30, at, withAudio: false).Build();
             try
             {
                 var args = new List<string> { "-hide_banner", "-loglevel", "error", "-nostats" };

@@ -178,7 +178,7 @@ public sealed class AudioFeed : IDisposable
             else if (ahead < -0.06)
             {
                 // Trop de trames reçues : on retire ce qui dépasse une marge de 10 ms.
-                int toDrop = (int)Math.Min((long)frames, (long)((-ahead - 0.01) * SampleRate));
+                int toDrop = (int)Math.Min(frames, (long)((-ahead - 0.01) * SampleRate));
                 if (framesDropped == 0)
                     Paths.Log($"Son ({source}) : en avance de {-ahead * 1000:0} ms sur l'horloge, recalé");
                 framesDropped += toDrop;
@@ -301,7 +301,7 @@ public sealed class AudioFeed : IDisposable
         queue.CompleteAdding();
         try { writer?.Wait(1000); } catch { }
         try { pipe.Dispose(); } catch { }
-        try { (capture as IDisposable)?.Dispose(); } catch { }
+        try { capture?.Dispose(); } catch { }
         try { silence?.Dispose(); } catch { }
         capture = null;
     }
