@@ -450,7 +450,7 @@ public partial class EditorView : UserControl
 
     private void ZoomFit_Click(object s, RoutedEventArgs e) =>
         Timeline.Zoom = project.Duration > 0
-            ? (Timeline.ActualWidth - 118 - 60) / project.Duration : 40;
+            ? (Timeline.ActualWidth - TimelineControl.HeaderW - 60) / project.Duration : 40;
 
     // ---------- Casier ----------
 
@@ -757,12 +757,12 @@ public partial class EditorView : UserControl
             // Where the clip should start with the new transition: overlapping kinds (cross-fade,
             // slide) start TransitionLength before the previous clip ends, the others start
             // exactly at its end.
-            double was0 = now ? prev.End - it.TransitionLength : prev.End;
+            double target = now ? prev.End - it.TransitionLength : prev.End;
             // The clip is only moved when the transition kind changes between overlapping and not,
             // or when it already sits near the expected spot. A clip placed further away with a
             // gap keeps its position.
-            if (was != now || Math.Abs(it.Start - was0) < it.TransitionLength + 0.05)
-                delta = was0 - it.Start;
+            if (was != now || Math.Abs(it.Start - target) < it.TransitionLength + 0.05)
+                delta = target - it.Start;
         }
 
         it.Transition = tr;
@@ -957,7 +957,7 @@ public partial class EditorView : UserControl
 
                 Section("Transition d'entrée");
                 Chips(Project.Transitions.Select(t => (double)Array.IndexOf(Project.Transitions, t)
-                        is var i1 ? (i1, t.Length == 0 ? "Aucune" : t) : default).ToArray(),
+                        is var index ? (index, t.Length == 0 ? "Aucune" : t) : default).ToArray(),
                     current: Array.IndexOf(Project.Transitions, it.Transition),
                     pick: v => Change(() => SetTransition(track, it, Project.Transitions[(int)v])));
 
@@ -979,7 +979,7 @@ public partial class EditorView : UserControl
 
                 Section("Couleurs");
                 Chips(Project.Looks.Select(l => (double)Array.IndexOf(Project.Looks, l)
-                        is var i2 ? (i2, l.Length == 0 ? "Aucun" : l) : default).ToArray(),
+                        is var index ? (index, l.Length == 0 ? "Aucun" : l) : default).ToArray(),
                     current: Array.IndexOf(Project.Looks, it.Look),
                     pick: v => Change(() => it.Look = Project.Looks[(int)v]));
 
@@ -1030,7 +1030,7 @@ public partial class EditorView : UserControl
 
                 Section("Style");
                 Chips(Project.TextStyles.Select(s => (double)Array.IndexOf(Project.TextStyles, s)
-                        is var i3 ? (i3, s) : default).ToArray(),
+                        is var index ? (index, s) : default).ToArray(),
                     current: Array.IndexOf(Project.TextStyles, it.TextStyle),
                     pick: v => Change(() => it.TextStyle = Project.TextStyles[(int)v]));
 

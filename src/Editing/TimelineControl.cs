@@ -343,7 +343,7 @@ public sealed class TimelineControl : Grid
             // Any press within 7 px of either edge starts a trim, on every track kind, including
             // text; a press within 7 px of the right edge starts a right trim, and anywhere else
             // starts a move.
-            mode = at.X < 7 && dragTrack.Kind != TrackKind.Text ? Mode.TrimLeft : at.X < 7 ? Mode.TrimLeft : at.X > v.ActualWidth - 7 ? Mode.TrimRight : Mode.Move;
+            mode = at.X < 7 ? Mode.TrimLeft : at.X > v.ActualWidth - 7 ? Mode.TrimRight : Mode.Move;
             // The grab offset is kept in seconds so the item does not jump to the pointer when a
             // move starts.
             grabOffset = p.X / pps - it.Start;
@@ -406,8 +406,8 @@ public sealed class TimelineControl : Grid
                 // The item's right edge is snapped as well. When the right edge snaps to a point
                 // that differs from the left-edge result, that position wins, so a nearby end can
                 // pull the clip over even when the start also found a target.
-                var raw2 = Snap(raw + dragItem.Length, dragItem, out bool b) - dragItem.Length;
-                dragItem.Start = Math.Max(0, Math.Abs(raw2 - raw) > 0.0001 && b ? raw2 : raw);
+                var fromEnd = Snap(raw + dragItem.Length, dragItem, out bool b) - dragItem.Length;
+                dragItem.Start = Math.Max(0, Math.Abs(fromEnd - raw) > 0.0001 && b ? fromEnd : raw);
                 // The snap line goes to the end only when the right edge alone snapped; otherwise
                 // it marks the start.
                 ShowSnap(a || b ? (b && !a ? dragItem.End : dragItem.Start) : null);
