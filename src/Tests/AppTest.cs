@@ -148,8 +148,8 @@ public static class AppTest
             {
                 // BMP stores rows bottom-up, so output row y comes from file row h-1-y. Byte order
                 // is kept as BGR.
-                int s = offset + (h - 1 - y) * stride + x * bpp, d2 = (y * w + x) * 3;
-                rgb[d2] = d[s]; rgb[d2 + 1] = d[s + 1]; rgb[d2 + 2] = d[s + 2];
+                int s = offset + (h - 1 - y) * stride + x * bpp, dst = (y * w + x) * 3;
+                rgb[dst] = d[s]; rgb[dst + 1] = d[s + 1]; rgb[dst + 2] = d[s + 2];
             }
         return rgb;
     }

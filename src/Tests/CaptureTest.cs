@@ -6,7 +6,7 @@ using Weltero.Services;
 namespace Weltero.Tests;
 
 /// <summary>
-/// Essai de la capture sur un vrai jeu. Lance Weltero en mode test (voir Program.cs), démarre la
+/// Essai de la capture sur un vrai jeu. Lance Weltero en mode test (voir App.xaml.cs), démarre la
 /// capture, attend, sauve un « rejouer », enregistre, assemble, puis relit les fichiers pour
 /// mesurer la vraie vie : durée, images manquées, son, charge du processeur, mémoire.
 /// </summary>
@@ -71,9 +71,9 @@ public static class CaptureTest
             await Task.Delay(9000);
             var cpu1 = Process.GetProcessesByName("ffmpeg").Sum(p => p.TotalProcessorTime.TotalMilliseconds);
             var own1 = Process.GetCurrentProcess().TotalProcessorTime.TotalMilliseconds;
-            var coures = Environment.ProcessorCount;
-            Line($"        processeur utilisé par FFmpeg : {((cpu1 - cpu0) / 9000 / coures * 100):0.0} % du PC ({coures} cœurs)");
-            Line($"        processeur utilisé par Weltero (lecture du flux, son) : {((own1 - own0) / 9000 / coures * 100):0.0} % du PC, mémoire {Process.GetCurrentProcess().PrivateMemorySize64 / 1024 / 1024} Mo");
+            var coeurs = Environment.ProcessorCount;
+            Line($"        processeur utilisé par FFmpeg : {((cpu1 - cpu0) / 9000 / coeurs * 100):0.0} % du PC ({coeurs} cœurs)");
+            Line($"        processeur utilisé par Weltero (lecture du flux, son) : {((own1 - own0) / 9000 / coeurs * 100):0.0} % du PC, mémoire {Process.GetCurrentProcess().PrivateMemorySize64 / 1024 / 1024} Mo");
 
             // La mémoire ne doit pas servir de disque : rien n'est écrit tant que tout tient.
             var disque = Directory.GetFiles(Paths.Buffer, "*", SearchOption.AllDirectories);

@@ -188,7 +188,7 @@ public static class EditorTest
 }
 
 /// <summary>
-/// --test-edit : vérifie le moteur de montage sans interface :
+/// --selftest-edit : vérifie le moteur de montage sans interface :
 ///
 /// 1. des clips MP4 (MPEG-4 + 3 pistes audio) sont construits avec FFmpeg ;
 /// 2. un montage est exporté (clips à passer, transitions, texte, musique) :
@@ -391,7 +391,7 @@ public static class EditTest
     };
 }
 
-/// <summary>--test-overlay : où l'overlay se place, et ce qu'on en garde à la fermeture.</summary>
+/// <summary>--selftest-overlay : où l'overlay se place, et ce qu'on en garde à la fermeture.</summary>
 public static class OverlayTest
 {
     public static async Task<int> RunAsync(string reportPath)
@@ -443,7 +443,7 @@ public static class OverlayTest
                   ref passed, ref failures, sb);
             // tout au bord, elle reste dans l'écran
             settings.OverlayX = 0.999; settings.OverlayY = 0.999;
-            var atEdge = ov.TestPositions().Item1;
+            var atEdge = ov.TestPositions().Status;
             Check(atEdge.X < W - 50 && atEdge.Y < H - 20, $"placée tout au bord : elle reste entièrement visible ({atEdge.X:0}, {atEdge.Y:0})",
                   ref passed, ref failures, sb);
             ov.Close();

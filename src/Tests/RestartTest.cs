@@ -3,7 +3,7 @@ using Weltero.Services;
 namespace Weltero.Tests;
 
 /// <summary>
-/// --test-restart : relance de la capture, de bout en bout.
+/// --selftest-restart : relance de la capture, de bout en bout.
 ///
 /// FFmpeg est tué en plein milieu de l'enregistrement, pour deux pannes :
 /// 1. le processus de capture meurt (la capture se relance d'elle-même) ;

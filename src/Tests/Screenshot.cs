@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using Weltero.Services;
 
@@ -72,8 +71,8 @@ public static class Screenshot
                 await Task.Delay(400);
             }
 
-            ((UIElement)w).UpdateLayout();
-            var visual = (FrameworkElement)((ContentControl)w).Content;
+            w.UpdateLayout();
+            var visual = (FrameworkElement)w.Content;
             var dpi = VisualTreeHelper.GetDpi(w);
             // The bitmap is sized in physical pixels using the window's DPI, so the screenshot
             // stays sharp on scaled displays.

@@ -53,10 +53,10 @@ public static class SelfTest
             // A file that is not valid JSON must give the defaults rather than throw.
             Check(Settings.Load().ReplaySeconds == 30, "fichier de réglages abîmé : valeurs par défaut, pas de plantage");
             File.WriteAllText(Paths.SettingsFile, "{\"ReplaySeconds\": 99999, \"Fps\": 144, \"Quality\": \"Ultra\"}");
-            var garde30 = Settings.Load();
+            var limites = Settings.Load();
             // Out-of-range values are clamped or reset: 99999 s becomes 600, 144 i/s falls back to
             // 60 and an unknown quality to "Haute".
-            Check(garde30.ReplaySeconds == 600 && garde30.Fps == 60 && garde30.Quality == "Haute",
+            Check(limites.ReplaySeconds == 600 && limites.Fps == 60 && limites.Quality == "Haute",
                 "valeurs farfelues ramenées dans les limites");
 
             // --- Raccourcis

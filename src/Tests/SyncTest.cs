@@ -43,7 +43,7 @@ public static class SyncTest
             if (!await engine.StartAsync())
             {
                 sb.AppendLine("ÉCHEC démarrage : " + engine.Problem); failures++;
-                return Finish(ref sb, reportPath, data, failures);
+                return Finish(sb, reportPath, data, failures);
             }
             win.Show();
             // Lets the replay buffer fill before the signals, so the 6 s saved later cover all
@@ -137,7 +137,7 @@ public static class SyncTest
         catch (Exception e) { failures++; sb.AppendLine("ÉCHEC exception : " + e); }
         finally { try { win.Close(); } catch { } }
 
-        return Finish(ref sb, reportPath, data, failures);
+        return Finish(sb, reportPath, data, failures);
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ public static class SyncTest
         return ms.ToArray();
     }
 
-    static int Finish(ref StringBuilder sb, string reportPath, string data, int failures)
+    static int Finish(StringBuilder sb, string reportPath, string data, int failures)
     {
         // The "Délais" lines from the engine's log are added to the report before the data folder
         // is deleted.

@@ -81,9 +81,9 @@ public static class TrimTest
             Check(origOk, "l'original est intact (10 s)");
             if (cut != null)
             {
-                var (_, json, _) = await Ffmpeg.RunAsync(new[]
+                var (_, streams, _) = await Ffmpeg.RunAsync(new[]
                     { "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", cut.File }, default, true);
-                Check(json.Split('\n', StringSplitOptions.RemoveEmptyEntries).Count(l => l.Trim() == "audio") == 2,
+                Check(streams.Split('\n', StringSplitOptions.RemoveEmptyEntries).Count(l => l.Trim() == "audio") == 2,
                     "les deux pistes son sont gardées");
                 // le clip coupé se relit sans erreur
                 var (code, _, err) = await Ffmpeg.RunAsync(new[] { "-v", "error", "-i", cut.File, "-f", "null", "-" });
