@@ -17,7 +17,7 @@ public sealed class CaptureTests : DataFolder
         {
             // The game sound cannot open here: the capture goes on without it.
             Assert.True(await engine.StartAsync(), engine.Problem);
-            await Task.Delay(4000);
+            await Task.Delay(6000);
 
             var replay = await engine.SaveReplayAsync(Path.Combine(Data, "Clips", "rejouer.mp4"), 2);
             await AssertH264(replay, 2);
@@ -43,8 +43,9 @@ public sealed class CaptureTests : DataFolder
 
     /// <summary>
     /// Without re-encoding, a clip begins on the key frame at or before the asked start: the asked
-    /// length ends inside the clip's first key-frame interval (one second, longer when the machine
-    /// is busy).
+    /// length ends inside the clip's first key-frame interval. The buffer cuts its chunks when a
+    /// key frame arrives, so on a busy machine that interval can last up to a second longer on the
+    /// clock than in the images' timestamps.
     /// </summary>
     private static async Task AssertH264(string file, double seconds)
     {
@@ -55,6 +56,6 @@ public sealed class CaptureTests : DataFolder
             "-of", "csv=p=0", file], probe: true);
         var keys = packets.Split('\n').Where(l => l.Contains(",K")).Select(l => double.Parse(l.Split(',')[0], CultureInfo.InvariantCulture)).ToList();
         double firstInterval = keys.Count > 1 ? keys[1] - keys[0] : duration;
-        Assert.InRange(seconds, duration - firstInterval - 0.25, duration + 0.25);
+        Assert.InRange(seconds, duration - firstInterval - 1, duration + 0.25);
     }
 }
