@@ -117,7 +117,12 @@ public sealed class ClipLibrary
     public static string NewPath(string folder, string game, DateTime when)
     {
         var safe = GameDetector.SafeName(game);
-        var stem = Path.Combine(folder, safe, $"{safe} {when.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture)}");
+        return FreePath(Path.Combine(folder, safe, $"{safe} {when.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture)}"));
+    }
+
+    /// <summary>stem.mp4, ou « stem (2).mp4 », « stem (3).mp4 »… quand le nom est déjà pris.</summary>
+    private static string FreePath(string stem)
+    {
         var path = stem + ".mp4";
         for (int n = 2; File.Exists(path); n++) path = $"{stem} ({n}).mp4";
         return path;
@@ -170,9 +175,7 @@ public sealed class ClipLibrary
         if (to - from < 0.1) throw new InvalidOperationException("Le passage choisi est trop court.");
         var encoder = await Ffmpeg.DetectEncoderAsync()
             ?? throw new InvalidOperationException("Aucun encodeur vidéo ne fonctionne sur ce PC.");
-        var stem = Path.Combine(Path.GetDirectoryName(clip.File)!, Path.GetFileNameWithoutExtension(clip.File) + " (coupé)");
-        var output = stem + ".mp4";
-        for (int n = 2; File.Exists(output); n++) output = $"{stem} ({n}).mp4";
+        var output = FreePath(Path.Combine(Path.GetDirectoryName(clip.File)!, Path.GetFileNameWithoutExtension(clip.File) + " (coupé)"));
         var partial = Path.ChangeExtension(output, ".partiel.mp4");
 
         string N(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
